@@ -17,6 +17,7 @@ using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 using UglyToad.PdfPig;
+using FontFamily = System.Windows.Media.FontFamily;
 
 namespace HappyTyping.ViewModel
 {
@@ -282,12 +283,14 @@ namespace HappyTyping.ViewModel
                 return Task.CompletedTask;
             }
 
+            var locale = SelectedTargetLanguage?.Locale ?? "auto";
+
             try
             {
                 // QUAN TRỌNG: KHÔNG await để ReadAsync trả về ngay
                 _readTask = _winTts.SpeakAsync(
                                 text,
-                                SelectedTargetLanguage?.Locale ?? "auto"
+                                locale == "auto" ? DetectLanguageSimple(text) : locale
                             );
 
                 // chạy watcher để xử lý finish/stop/error

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace HappyTyping
+{
+    public partial class App : Application
+    {
+    }
+}

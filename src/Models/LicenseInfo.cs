@@ -1,0 +1,8 @@
+namespace HappyTyping.Models
+{
+    public class LicenseInfo
+    {
+        public string LicenseKey { get; set; } = "";
+        public string DeviceId { get; set; } = "";
+    }
+}

@@ -1,0 +1,8 @@
+namespace HappyTyping.Models
+{
+    public class ValidateResponse
+    {
+        public bool Valid { get; set; }
+        public string Message { get; set; } = "";
+    }
+}
