@@ -10,6 +10,9 @@ namespace HappyTyping.Services
         private readonly HttpClient _httpClient;
         private const string BaseUrl = "https://api.license-server.example/api/license";
 
+        // LICENSE_API_URL, when set, replaces the whole base URL.
+        private readonly string _baseUrl = Environment.GetEnvironmentVariable("LICENSE_API_URL") ?? BaseUrl;
+
         public LicenseApiService()
         {
             // The 10-second timeout bounds each licence call. The client is reused for the
@@ -29,7 +32,7 @@ namespace HappyTyping.Services
                 computerName = computerName
             };
 
-            return await PostAsync<ActivateResponse>($"{BaseUrl}/activate", payload);
+            return await PostAsync<ActivateResponse>($"{_baseUrl}/activate", payload);
         }
 
         public async Task<ValidateResponse?> ValidateAsync(string licenseKey, string deviceId)
@@ -40,7 +43,7 @@ namespace HappyTyping.Services
                 deviceId = deviceId
             };
 
-            return await PostAsync<ValidateResponse>($"{BaseUrl}/validate", payload);
+            return await PostAsync<ValidateResponse>($"{_baseUrl}/validate", payload);
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ namespace HappyTyping.Tests
     /// <summary>
     /// ApplicationData follows XDG_CONFIG_HOME on Linux; each test points it at a temporary folder.
     /// </summary>
-    [Collection("Environment")]
     public class LicenseStorageServiceTests : IDisposable
     {
         private readonly string? _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
