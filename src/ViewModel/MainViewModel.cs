@@ -130,30 +130,30 @@ namespace HappyTyping.ViewModel
             PauseCommand = new RelayCommand(() => TogglePauseAsync(), () => IsPauseEnabled);
             StopCommand = new RelayCommand(() => Stop(), () => IsStopEnabled);
 
-            // The article files are read relative to the working directory, and a missing file
-            // throws during construction.
+            // The article files are read from the program's folder, and a missing file throws
+            // during construction.
             Articles.Add(new PracticeArticle
             {
                 Title = "Article 1 - Instruction",
-                Content = File.ReadAllText("Articles/Article1.txt")
+                Content = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Articles/Article1.txt"))
             });
 
             Articles.Add(new PracticeArticle
             {
                 Title = "Article 2 - Level 1",
-                Content = File.ReadAllText("Articles/Article2.txt")
+                Content = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Articles/Article2.txt"))
             });
 
             Articles.Add(new PracticeArticle
             {
                 Title = "Article 3 - Level 2",
-                Content = File.ReadAllText("Articles/Article3.txt")
+                Content = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Articles/Article3.txt"))
             });
 
             Articles.Add(new PracticeArticle
             {
                 Title = "Article 4 - Level 3",
-                Content = File.ReadAllText("Articles/Article4.txt")
+                Content = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Articles/Article4.txt"))
             });
 
             SelectedArticle = Articles.FirstOrDefault();
@@ -547,6 +547,8 @@ namespace HappyTyping.ViewModel
             if (string.IsNullOrWhiteSpace(FullText))
                 return;
 
+            // The file is no article of the list, so choosing an article again reloads it.
+            SelectedArticle = null;
             _lastWrapWidth = 0;
             ResetArticleStats();
             ReflowLines(keepTyped: false);
@@ -587,10 +589,24 @@ namespace HappyTyping.ViewModel
 
             _lastWrapWidth = wrapWidth;
 
-            // Backup typed by index
-            var oldTyped = keepTyped
-                ? LineItems.Select(x => x.TypedText ?? "").ToList()
-                : new List<string>();
+            // Backup typed by place in the article, so it stays with its target characters when the
+            // line breaks move. With place counting the non-space characters, key 3*place+2 holds
+            // what was typed for that character, 3*place+1 for the space before it, and 3*place
+            // what was typed past the end of a line that breaks before it.
+            var oldTyped = new Dictionary<int, string>();
+            int place = 0;
+            foreach (var line in LineItems)
+            {
+                var typed = keepTyped ? line.TypedText ?? "" : "";
+                var target = line.TargetText ?? "";
+                for (int p = 0; p < Math.Max(typed.Length, target.Length); p++)
+                {
+                    int key = p >= target.Length ? 3 * place : target[p] == ' ' ? 3 * place + 1 : 3 * place + 2;
+                    if (p < typed.Length)
+                        oldTyped[key] = oldTyped.GetValueOrDefault(key, "") + typed[p];
+                    if (key % 3 == 2) place++;
+                }
+            }
 
             // Unsubscribe old handlers
             foreach (var old in LineItems)
@@ -606,21 +622,44 @@ namespace HappyTyping.ViewModel
             // Recreate LineItems (an toàn cho typing)
             LineItems.Clear();
 
+            place = 0;
             for (int i = 0; i < newTargets.Count; i++)
             {
+                // An untyped place before typed ones, such as a break that became a space, is
+                // filled with a space so the typed characters keep their places.
+                var typed = new StringBuilder();
+                int gap = 0;
+                foreach (var c in newTargets[i])
+                {
+                    int key = c == ' ' ? 3 * place + 1 : 3 * place + 2;
+                    if (oldTyped.TryGetValue(key, out var t) || (c == ' ' && oldTyped.TryGetValue(3 * place, out t)))
+                    {
+                        typed.Append(' ', gap).Append(t);
+                        gap = 0;
+                    }
+                    else
+                        gap++;
+                    if (c != ' ') place++;
+                }
+
+                // What was typed past the end, or for a space that is now a break, ends the line.
+                if (oldTyped.TryGetValue(3 * place, out var rest) || (oldTyped.TryGetValue(3 * place + 1, out rest) && rest != " "))
+                    typed.Append(' ', gap).Append(rest);
+
                 var item = new LineItem
                 {
                     TargetText = newTargets[i],
-                    TypedText = (i < oldTyped.Count) ? oldTyped[i] : ""
+                    TypedText = typed.ToString()
                 };
 
                 item.PropertyChanged += LineItem_PropertyChanged;
                 LineItems.Add(item);
             }
 
-            // The current line index is clamped because rewrapping can reduce the number of lines.
+            // New text starts at its first line. On a rewrap the current line index is clamped
+            // because rewrapping can reduce the number of lines.
             if (LineItems.Count > 0)
-                SetCurrentLine(Math.Min(_currentLineIndex, LineItems.Count - 1));
+                SetCurrentLine(keepTyped ? Math.Min(_currentLineIndex, LineItems.Count - 1) : 0);
             else
                 _currentLineIndex = 0;
             UpdateArticleStats();
@@ -628,7 +667,7 @@ namespace HappyTyping.ViewModel
 
         /// <summary>
         /// Strict UTF-8 throws on invalid bytes, which is what lets the code fall back to the
-        /// system default encoding. The last attempt only runs if both reads threw.
+        /// system's ANSI code page. The last attempt only runs if both reads threw.
         /// </summary>
         private static string ReadTextFileSmart(string path)
         {
@@ -640,10 +679,11 @@ namespace HappyTyping.ViewModel
             }
             catch { }
 
-            // 2) Thử lại với Encoding.Default
+            // 2) Thử lại với code page ANSI của hệ thống (Encoding.Default là UTF-8 trên .NET)
             try
             {
-                return File.ReadAllText(path, Encoding.Default);
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                return File.ReadAllText(path, Encoding.GetEncoding(0));
             }
             catch { }
 
