@@ -49,7 +49,7 @@ namespace HappyTyping
             if (_viewModel.IsArticleCompleted())
             {
                 MessageBox.Show(this,
-                    $"Article completed.\nAccuracy: {_viewModel.Number1}%\nSpeed: {_viewModel.Number2} WPM",
+                    $"Article completed.\nAccuracy: {_viewModel.Accuracy}%\nSpeed: {_viewModel.WordsPerMinute} WPM",
                     "HappyTyping");
             }
         }

@@ -61,8 +61,8 @@ namespace HappyTyping.ViewModel
         private DateTime _articleStartTime;
         private bool _articleStarted;
 
-        private double _number1;
-        private double _number2;
+        private double _accuracy;
+        private double _wordsPerMinute;
 
         private int _currentLineIndex;
         private LanguageOption _selectedTargetLanguage;
@@ -389,25 +389,25 @@ namespace HappyTyping.ViewModel
             });
         }
 
-        public double Number1
+        public double Accuracy
         {
-            get => _number1;
+            get => _accuracy;
             set
             {
-                if (_number1 == value) return;
-                _number1 = value;
-                OnPropertyChanged(nameof(Number1));
+                if (_accuracy == value) return;
+                _accuracy = value;
+                OnPropertyChanged(nameof(Accuracy));
             }
         }
 
-        public double Number2
+        public double WordsPerMinute
         {
-            get => _number2;
+            get => _wordsPerMinute;
             set
             {
-                if (_number2 == value) return;
-                _number2 = value;
-                OnPropertyChanged(nameof(Number2));
+                if (_wordsPerMinute == value) return;
+                _wordsPerMinute = value;
+                OnPropertyChanged(nameof(WordsPerMinute));
             }
         }
 
@@ -422,8 +422,8 @@ namespace HappyTyping.ViewModel
         private void ResetArticleStats()
         {
             _articleStarted = false;
-            Number1 = 0;
-            Number2 = 0;
+            Accuracy = 0;
+            WordsPerMinute = 0;
         }
 
         /// <summary>
@@ -435,8 +435,8 @@ namespace HappyTyping.ViewModel
         {
             if (LineItems == null || LineItems.Count == 0)
             {
-                Number1 = 0;
-                Number2 = 0;
+                Accuracy = 0;
+                WordsPerMinute = 0;
                 return;
             }
 
@@ -472,11 +472,11 @@ namespace HappyTyping.ViewModel
                 ? 0
                 : (double)correctChars / totalTypedChars * 100.0;
 
-            Number1 = Math.Round(accuracy, 2);
+            Accuracy = Math.Round(accuracy, 2);
 
             if (!_articleStarted)
             {
-                Number2 = 0;
+                WordsPerMinute = 0;
                 return;
             }
 
@@ -484,7 +484,7 @@ namespace HappyTyping.ViewModel
 
             if (minutes <= 0)
             {
-                Number2 = 0;
+                WordsPerMinute = 0;
                 return;
             }
 
@@ -492,7 +492,7 @@ namespace HappyTyping.ViewModel
             // minutes gives 300 / 5 / 2 = 30.
             double wpm = (totalTypedChars / 5.0) / minutes;
 
-            Number2 = Math.Round(wpm, 2);
+            WordsPerMinute = Math.Round(wpm, 2);
         }
 
         public void SetLayout(double wrapWidth, double pixelsPerDip, bool force = false)
@@ -571,8 +571,8 @@ namespace HappyTyping.ViewModel
 
                 LineItems.Clear();
                 _lastWrapWidth = 0;
-                Number1 = 0;
-                Number2 = 0;
+                Accuracy = 0;
+                WordsPerMinute = 0;
                 _articleStarted = false;
                 return;
             }
