@@ -595,16 +595,19 @@ namespace HappyTyping.ViewModel
             // what was typed past the end of a line that breaks before it.
             var oldTyped = new Dictionary<int, string>();
             int place = 0;
-            foreach (var line in LineItems)
+            if (keepTyped)
             {
-                var typed = keepTyped ? line.TypedText ?? "" : "";
-                var target = line.TargetText ?? "";
-                for (int p = 0; p < Math.Max(typed.Length, target.Length); p++)
+                foreach (var line in LineItems)
                 {
-                    int key = p >= target.Length ? 3 * place : target[p] == ' ' ? 3 * place + 1 : 3 * place + 2;
-                    if (p < typed.Length)
-                        oldTyped[key] = oldTyped.GetValueOrDefault(key, "") + typed[p];
-                    if (key % 3 == 2) place++;
+                    var typed = line.TypedText ?? "";
+                    var target = line.TargetText ?? "";
+                    for (int p = 0; p < Math.Max(typed.Length, target.Length); p++)
+                    {
+                        int key = p >= target.Length ? 3 * place : target[p] == ' ' ? 3 * place + 1 : 3 * place + 2;
+                        if (p < typed.Length)
+                            oldTyped[key] = oldTyped.GetValueOrDefault(key, "") + typed[p];
+                        if (key % 3 == 2) place++;
+                    }
                 }
             }
 
